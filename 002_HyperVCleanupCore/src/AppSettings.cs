@@ -10,7 +10,7 @@ public sealed class AppSettings
     /// <summary>
     /// Initial values are kept for any property missing from the JSON file.
     /// </summary>
-    public CleanupMode DefaultCleanupMode { get; set; } = CleanupMode.MoveToBackupFolder;
+    public CleanupMode DefaultCleanupMode { get; set; } = CleanupMode.MoveToBackup;
     public string BackupFolder { get; set; } = "";
     public bool AllowLiveStorageMigration { get; set; } = false;
     public bool AutoRemoveEmptyReplicaFolders { get; set; } = true;
@@ -29,7 +29,7 @@ public sealed class AppSettings
 
     public bool CheckForUpdates { get; set; } = true;
     public List<string> ExtraScanFolders { get; set; } = new();
-    public ThemeChoice Theme { get; set; } = ThemeChoice.Auto;
+    public ThemeChoice Theme { get; set; } = ThemeChoice.System;
 
     public const string DefaultBackupFolderName = "Hyper-V Cleanup Backup";
 

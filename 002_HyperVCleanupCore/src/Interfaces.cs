@@ -1,5 +1,8 @@
 namespace HyperVCleanup.Core;
 
+/// <summary>Size and last change of one file.</summary>
+public sealed record FileMeta(long Size, DateTime LastWriteUtc);
+
 /// <summary>File system abstraction.</summary>
 public interface IFileSystem
 {

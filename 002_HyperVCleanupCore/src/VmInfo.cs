@@ -34,6 +34,27 @@ public sealed class VmInfo
         || ReplicationMode.Equals("TestReplica", StringComparison.OrdinalIgnoreCase);
 }
 
+/// <summary>One virtual hard disk drive of a VM.</summary>
+public sealed class VmDisk
+{
+    public string Path { get; set; } = "";
+    /// <summary>Every parent of a differencing chain, nearest first.</summary>
+    public List<string> Parents { get; set; } = new();
+    /// <summary>"IDE" or "SCSI".</summary>
+    public string ControllerType { get; set; } = "";
+    public int ControllerNumber { get; set; }
+    public int ControllerLocation { get; set; }
+}
+
+/// <summary>The Hyper-V host and its default folders.</summary>
+public sealed class HostInfo
+{
+    public string HostName { get; set; } = "";
+    public string VirtualHardDiskPath { get; set; } = "";
+    public string VirtualMachinePath { get; set; } = "";
+    public List<string> ReplicaStoragePaths { get; set; } = new();
+}
+
 /// <summary>
 /// Host data plus every VM read in one pass.
 /// </summary>
