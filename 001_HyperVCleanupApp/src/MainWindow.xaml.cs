@@ -35,9 +35,9 @@ public partial class MainWindow : Window, INotifyPropertyChanged
     {
         InitializeComponent();
         VmView = System.Windows.Data.CollectionViewSource.GetDefaultView(_vms);
-        // Hiding only applies to rows with no actions; a VM whose name is unknown stays visible
-        // even when it has nothing to apply.
-        VmView.Filter = o => !HideVmsWithoutActions || (o is VmRow row && (row.Finding.HasActions || row.Finding.Status == VmStatus.NameUnknown));
+        // Hiding only applies to rows with no actions; a VM that could not be read completely stays
+        // visible even when it has nothing to apply.
+        VmView.Filter = o => !HideVmsWithoutActions || (o is VmRow row && (row.Finding.HasActions || row.Finding.Status == VmStatus.Warning));
         DataContext = this;
         Loaded += async (_, _) =>
         {
@@ -347,7 +347,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
 
         // The backup folder is stored only when it was actually used for orphans and differs,
         // ignoring case, from the saved one.
-        if (window.SelectedMode == CleanupMode.Backup && orphans.Count > 0
+        if (window.SelectedMode == CleanupMode.MoveToBackup && orphans.Count > 0
             && !string.Equals(window.BackupFolder, _settings.BackupFolder, StringComparison.OrdinalIgnoreCase))
         {
             _settings.BackupFolder = window.BackupFolder;
