@@ -67,6 +67,13 @@ public sealed class Executor
             }
         }
 
+        // File system steps are synchronous.
+        Task FileStep(string text, Action action) => Step(text, () =>
+        {
+            action();
+            return Task.CompletedTask;
+        });
+
         foreach (var finding in req.Vms)
         {
             if (!finding.CanApply)
@@ -88,16 +95,15 @@ public sealed class Executor
             var folder = orphan.Kind == OrphanKind.ReplicaFolder;
             if (!backup)
             {
-                await Step("delete " + orphan.Path, () =>
+                await FileStep("delete " + orphan.Path, () =>
                 {
                     if (folder) _fs.DeleteDirectory(orphan.Path, true);
                     else _fs.DeleteFile(orphan.Path);
-                    return Task.CompletedTask;
                 });
                 continue;
             }
 
-            await Step($"move {orphan.Path} to {summary.BackupDayFolder}", () =>
+            await FileStep($"move {orphan.Path} to {summary.BackupDayFolder}", () =>
             {
                 foreach (var file in folder ? orphan.Files : new List<string> { orphan.Path })
                 {
@@ -106,20 +112,13 @@ public sealed class Executor
                     _fs.MoveFile(file, target);
                 }
                 if (folder) _fs.DeleteDirectory(orphan.Path, true);
-                return Task.CompletedTask;
             });
         }
 
         if (req.RemoveEmptyReplicaFolders)
         {
             foreach (var dir in req.Analysis.EmptyReplicaFolders)
-            {
-                await Step("remove the empty replication folder " + dir, () =>
-                {
-                    _fs.DeleteDirectory(dir, true);
-                    return Task.CompletedTask;
-                });
-            }
+                await FileStep("remove the empty replication folder " + dir, () => _fs.DeleteDirectory(dir, true));
         }
 
         return summary;
