@@ -351,7 +351,7 @@ public partial class MainWindow : Window, INotifyPropertyChanged
             && !string.Equals(window.BackupFolder, _settings.BackupFolder, StringComparison.OrdinalIgnoreCase))
         {
             _settings.BackupFolder = window.BackupFolder;
-            SettingsStore.Save(_settings);
+            try { SettingsStore.Save(_settings); } catch { /* the cleanup continues with the folder in memory */ }
         }
 
         var request = new ApplyRequest

@@ -102,7 +102,10 @@ public sealed class Analyzer
                 foreach (var dir in Safe(() => _fs.EnumerateDirectories(container)))
                 {
                     var d = WinPath.Normalize(dir);
-                    var files = Safe(() => _fs.EnumerateFiles(d, true)).Select(WinPath.Normalize).ToList();
+                    // An unreadable folder is skipped, so it is never taken for an empty one.
+                    List<string> files;
+                    try { files = _fs.EnumerateFiles(d, true).Select(WinPath.Normalize).ToList(); }
+                    catch { continue; }
                     // Folders with no files at any depth go to the empty list, not to the orphans.
                     if (files.Count == 0)
                     {
@@ -156,7 +159,7 @@ public sealed class Analyzer
         var folders = new List<(string Dir, bool DefaultLocation)>();
         if (vhdRoot.Length > 0) folders.Add((vhdRoot, true));
         if (vmRoot.Length > 0) folders.Add((vmRoot, true));
-        foreach (var root in replicaRoots) folders.Add((root, true));
+        foreach (var root in replicaRoots) folders.Add((WinPath.Combine(root, ReplicaFolderName), true));
         foreach (var extra in _settings.ExtraScanFolders.Select(WinPath.Normalize).Where(p => p.Length > 0))
             folders.Add((extra, false));
 

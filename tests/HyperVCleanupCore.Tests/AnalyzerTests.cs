@@ -8,6 +8,7 @@ public class AnalyzerTests
     public void Analyze_FindsVmInReplicaFolderAndLeftovers()
     {
         var (fs, inventory) = Scenario.Create();
+        fs.AddFile(@"E:\Replica\Other\unrelated.vhdx", 3);
 
         var result = Scenario.Analyze(fs, inventory);
 
