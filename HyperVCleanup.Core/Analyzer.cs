@@ -85,10 +85,10 @@ public sealed class Analyzer
             result.Vms.Add(AnalyzeVm(vm, vhdRoot, vmRoot, IsReplicaPath));
 
         // ---- Leftover replication folders ----
-        var deletedReplicaFolders = new List<string>();
+        var orphanReplicaFolders = new List<string>();
         // Paths already reported as orphans, so the disk scan below and overlapping scan roots
         // never report a file twice.
-        var removedPaths = new HashSet<string>(WinPath.Comparer);
+        var reportedPaths = new HashSet<string>(WinPath.Comparer);
 
         foreach (var root in replicaRoots)
         {
@@ -128,8 +128,8 @@ public sealed class Analyzer
                     });
                     // Recorded so the disk files inside are skipped rather than reported one by
                     // one.
-                    deletedReplicaFolders.Add(d);
-                    removedPaths.Add(d);
+                    orphanReplicaFolders.Add(d);
+                    reportedPaths.Add(d);
                 }
 
                 // Only files directly in the container whose first 36 characters parse as a GUID
@@ -150,7 +150,7 @@ public sealed class Analyzer
                         SizeBytes = meta.Size,
                         LastWriteUtc = meta.LastWriteUtc
                     });
-                    removedPaths.Add(f);
+                    reportedPaths.Add(f);
                 }
             }
         }
@@ -170,9 +170,9 @@ public sealed class Analyzer
             {
                 var f = WinPath.Normalize(file);
                 if (!WinPath.IsDiskFile(f)) continue;
-                if (knownFiles.Contains(f) || removedPaths.Contains(f)) continue;
+                if (knownFiles.Contains(f) || reportedPaths.Contains(f)) continue;
                 // Files inside a replica folder already reported as a whole are skipped.
-                if (deletedReplicaFolders.Any(o => WinPath.IsUnder(f, o))) continue;
+                if (orphanReplicaFolders.Any(o => WinPath.IsUnder(f, o))) continue;
 
                 var meta = Meta(f);
                 result.Orphans.Add(new OrphanItem
@@ -186,7 +186,7 @@ public sealed class Analyzer
                     LastWriteUtc = meta.LastWriteUtc,
                     SuggestSelected = defaultLocation
                 });
-                removedPaths.Add(f);
+                reportedPaths.Add(f);
             }
         }
 

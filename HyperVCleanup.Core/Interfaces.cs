@@ -35,7 +35,7 @@ public interface IFileSystem
 public interface IHyperVProvider
 {
     /// <summary>Full inventory incl. disks.</summary>
-    Task<Core.Inventory> GetInventoryAsync(CancellationToken ct = default);
+    Task<Inventory> GetInventoryAsync(CancellationToken ct = default);
 
     /// <summary>Moves a VM's storage per the finding.</summary>
     Task MoveStorageAsync(VmFinding finding, CancellationToken ct = default);
